@@ -10,6 +10,7 @@ using IrcDotNet;
 using BF3Bot.Common;
 
 using Timer = System.Timers.Timer;
+using IrcMessage = IrcDotNet.IrcClient.IrcMessage;
 
 internal class BfSendThread : BfThread {
 	public struct ThreadPoolParams {
@@ -257,6 +258,12 @@ internal class BfSendThread : BfThread {
 		                                      false,
 		                                      "Scores",
 		                                      "'!scores' to show the team scores.");
+		CmdFuncs["!sendreq"] = new CmdFuncData(SendReqCmd,
+		                                       IrcOutMsg.EMsgType.Privmsg,
+		                                       true,
+		                                       "SendReq",
+		                                       "'!sendreq <words>' to send a " +
+		                                       "request to the server.");
 
 		foreach(KeyValuePair<string, CmdFuncData> E in CmdFuncs)
 			if(Bot.Cfg.Funcs.ContainsKey(E.Key) && Bot.Cfg.Funcs[E.Key])
@@ -313,7 +320,7 @@ internal class BfSendThread : BfThread {
 		catch(BfSocketException E) {
 			string Errmsg = "";
 
-			if(E.ErrorCode == BfSocketException.ErrCode.SocketTimeout)
+			if(E.ErrorCode == BfSocketException.ErrCode.NonResponsive)
 				Errmsg = "Failed to log in to Battlefield 3 server, server is " +
 					     "not responding to requests, reboot server.";
 			else if(E.ErrorCode == BfSocketException.ErrCode.SocketErr)

@@ -38,13 +38,13 @@ namespace BF3Bot
         private void CreateNewLog()
         {
             long size = 0;
-            string FilePath = Directory.GetCurrentDirectory() + "\\Logs";
+            string FilePath = Path.Combine(Directory.GetCurrentDirectory(), "Logs");
             //Creates the log directory if it doesn't exist
             if (!Directory.Exists(FilePath))
             {
                 Directory.CreateDirectory(FilePath);
             }
-            List<string> OldLogFiles = new List<string>(Directory.GetFiles(Directory.GetCurrentDirectory() + "\\Logs"));
+            List<string> OldLogFiles = new List<string>(Directory.GetFiles(Path.Combine(Directory.GetCurrentDirectory(), "Logs")));
             Dictionary<String, Int64> LogFileSizeMappings = new Dictionary<String, Int64>();
             //Restart the timer
             Timer = new Stopwatch();
@@ -72,7 +72,7 @@ namespace BF3Bot
             //Pick the name of our new log file
             DateTime now = DateTime.Now;
             string FileName = String.Format("{0:D2}-{1:D2}-{2:D4} {3:D2};{4:D2};{5:D2}", now.Day, now.Month, now.Year, now.Hour, now.Minute, now.Second);
-            LogFileName = "Logs\\" + FileName + ".html";
+            LogFileName = Path.Combine("Logs", FileName + ".html");
         }
 
         /// <summary>

@@ -61,7 +61,7 @@ namespace BF3Bot {
             return S;
         }
 
-        public bool GetPlayer(string Name, out PlayerInfo Player, bool InGame) {
+        public bool GetPlayer(string Name, out PlayerInfo Player, bool InGame = false) {
             lock (this) {
                 if (Players.ContainsKey(Name)) {
                     Player = Players[Name];

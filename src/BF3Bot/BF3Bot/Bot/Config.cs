@@ -77,7 +77,7 @@ namespace BF3Bot
             else
                 ConfigFile = "config.cfg";
 
-            VerFileContents = Misc.ParseVersionFile(Directory.GetCurrentDirectory() + @"\version");
+            VerFileContents = Misc.ParseVersionFile(Path.Combine(Directory.GetCurrentDirectory(), "version"));
             CurrentVer = VerFileContents["version"];
             UpdateURL = VerFileContents["url"];
 
