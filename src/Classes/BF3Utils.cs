@@ -207,15 +207,17 @@ namespace BF3Bot
         public void UpdateTeamAndSquad(TeamInfo NewTeam, string NewSquadId)
         {
             lock (this)
+            {
+                SquadIdVal = NewSquadId;
                 //Check for team changes
                 if (Team != NewTeam)
                 {
                     //Decrease count in old team, increase in new
                     if (Team != null) Team.RemovePlayer();
                     TeamVal = NewTeam;
-                    SquadIdVal = NewSquadId;
                     Team.AddPlayer();
                 }
+            }
         }
         public void GotKill()
         {
