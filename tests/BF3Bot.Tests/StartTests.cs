@@ -79,26 +79,31 @@ namespace BF3Bot.Tests
         public void QuitBot_ExitsWith1_AfterNickInUseFloodLimitAndNoUpdates()
         {
             Process Child = StartChild("#child", new Dictionary<string, string> {
-                { "Update notifications", "False" }, { "MaxMsgBurst", "1" }, { "MsgDelay", "1" } });
+                { "Update notifications", "False" }, { "MaxMsgBurst", "1" }, { "MsgDelay", "2" } });
             F.User.Log.Expect(":C1BF3Bot!", "JOIN", "#childadmin");
             F.User.Log.Expect(":C1BF3Bot!", "#childadmin :[Notification] Update notifications are disabled, to enable them change the config.");
             F.User.Say("#childadmin", "!si");
             F.User.Log.Expect(":C1BF3Bot!", "[ServerInfo] Server:");
             Stopwatch Clock = Stopwatch.StartNew();
             F.User.Log.Expect(":C1BF3Bot!", "[ServerInfo] Scores:");
-            Assert.True(Clock.ElapsedMilliseconds > 1500, "4 lines in " + Clock.ElapsedMilliseconds + " ms");
+            Assert.True(Clock.ElapsedMilliseconds > 4500, "4 lines in " + Clock.ElapsedMilliseconds + " ms");
             F.User.Say("#childadmin", "!quitbot");
             Assert.True(Child.WaitForExit(20000));
             Assert.Equal(1, Child.ExitCode);
         }
 
         [Fact]
-        public void RestartBot_ExitsWith42()
+        public void RestartBot_ExitsWith42_WithBotIdAndOwnServerMessages()
         {
-            Process Child = StartChild("#child2", new Dictionary<string, string>());
-            F.User.Log.Expect("JOIN", "#child2admin");
+            Process Child = StartChild("#child2", new Dictionary<string, string> {
+                { "BotID", "7" }, { "No server messages", "True" } });
+            F.User.Log.Expect(":BF3Bot7!", "JOIN", "#child2admin");
+            F.User.Say("#child2admin", "!hostmsg plain");
+            F.User.Send("PRIVMSG #child2admin :@7 !hostmsg hi");
+            F.User.Log.Expect("#child2 :[All] Server: hi");
             Thread.Sleep(1000);
-            F.User.Say("#child2admin", "!restartbot");
+            Assert.Single(F.User.Log.Since("#child2 :[All] Server: "));
+            F.User.Send("PRIVMSG #child2admin :@7 !restartbot");
             Assert.True(Child.WaitForExit(20000));
             Assert.Equal(42, Child.ExitCode);
         }
