@@ -175,7 +175,10 @@ namespace Bf3Server
                     Console.WriteLine("<- " + string.Join(" ", Words));
                     byte[] Reply;
                     lock (Players)
-                        Reply = Encode(Seq | 0xC0000000, Answer(Words));
+                    {
+                        try { Reply = Encode(Seq | 0xC0000000, Answer(Words)); }
+                        catch (ArgumentOutOfRangeException) { Reply = Encode(Seq | 0xC0000000, new[] { "InvalidArguments" }); }
+                    }
                     lock (Clients)
                         Stream.Write(Reply, 0, Reply.Length);
                 }
