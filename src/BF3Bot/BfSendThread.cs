@@ -926,8 +926,8 @@ internal class BfSendThread : BfThread {
 		string Nick = Bot.Cfg.NickName;
 
 		foreach(string N in Nicks) {
-			if(Regex.IsMatch(N, Nick + "\\d+$")) {
-				string Id = Regex.Match(N, Nick + "\\d+$").ToString();
+			if(Regex.IsMatch(N, Regex.Escape(Nick) + "\\d+$")) {
+				string Id = Regex.Match(N, Regex.Escape(Nick) + "\\d+$").ToString();
 				BotIDs.Add(Convert.ToInt32(Id.Replace(Nick, "")));
 			}
 		}
@@ -1001,7 +1001,7 @@ internal class BfSendThread : BfThread {
 		
 		string SourceUser = Msg.Source + "@IRC";
 		
-		if(DestTeamId == "")
+		if(DestTeamId == "" || !Game.Teams.ContainsKey(DestTeamId))
 			throw new BotException("Team was invalid, available teams are: " +
 				                   Game.GetTeamString() + ".");
 		
@@ -1081,7 +1081,7 @@ internal class BfSendThread : BfThread {
 
 		string DestTeamId = TeamInfo.GetTeamId(DestTeamRaw);
 
-		if(DestTeamId == "")
+		if(DestTeamId == "" || !Game.Teams.ContainsKey(DestTeamId))
 			throw new BotException("Team was invalid, available teams are: " +
 					               Game.GetTeamString() + ".");
 
@@ -1354,7 +1354,7 @@ internal class BfSendThread : BfThread {
 		int FirstText = Yell ? 1 : 0;
 
 		char SourceMode = GetUserMode(Msg);
-		string DestChan = Msg.Parameters[0];
+		string DestChan = Msg.Parameters[0].ToLower();
 		string SourceChan = GetModeStr(GetUserMode(Msg));
 
 		string SourceUser = Msg.Source + SourceChan + "@IRC";
@@ -1365,14 +1365,14 @@ internal class BfSendThread : BfThread {
 		                                                      FirstText);
 
 		if(Yell) {
+			SendYellToGame(Msgt, Duration, "all");
+
 			SendToIrc(FuncData.MsgType,
 			          Msg,
 			          FuncData.Tag,
 			          IrcOutMsg.ETagType.Response,
 			          new [] {"Yell with duration of " + Duration +
 				      " seconds sent to all."});
-
-			SendYellToGame(Msgt, Duration, "all");
 			return;
 		}
 
@@ -1412,6 +1412,8 @@ internal class BfSendThread : BfThread {
 		                                                          FirstText);
 
 		if(Yell) {
+			SendYellToGame(Msgt, Duration, "player", PlayerIn.Name);
+
 			SendToIrc(FuncData.MsgType,
 			          Msg,
 			          FuncData.Tag,
@@ -1419,8 +1421,6 @@ internal class BfSendThread : BfThread {
 			          new [] {"Yell with duration of " + Duration +
 				      " seconds sent to player " + PlayerIn.Name +
 				      "."});
-
-			SendYellToGame(Msgt, Duration, "player", PlayerIn.Name);
 			return;
 		}
 
@@ -1441,7 +1441,7 @@ internal class BfSendThread : BfThread {
 
 		string DestTeamId = TeamInfo.GetTeamId(DestTeamRaw);
 
-		if(DestTeamId == "")
+		if(DestTeamId == "" || !Game.Teams.ContainsKey(DestTeamId))
 			throw new BotException("Team was invalid, available teams are: " +
 					               Game.GetTeamString() + ".");
 

@@ -135,11 +135,11 @@ namespace BF3Bot {
         public PlayerInfo FindPlayer(string NamePart) {
             PlayerInfo Match = null;
 
-            NamePart = NamePart.ToLower();
-
             lock (this) {
                 if (Players.ContainsKey(NamePart) && Players[NamePart].InGame)
                     return Players[NamePart];
+
+                NamePart = NamePart.ToLower();
 
                 foreach (PlayerInfo P in Players.Values) {
                     if ((P.ClanTag + P.Name).ToLower().IndexOf(NamePart) != -1 && P.InGame) {

@@ -141,8 +141,8 @@ namespace BF3Bot
         }
         public static string Strip(string Text)
         {
-            //Remove reset codes
-            string FixedText = Regex.Replace(Text, RESET, "");
+            //Remove reset and bold codes
+            string FixedText = Regex.Replace(Text, RESET + "|" + BOLD, "");
             //Pattern: ^Ccc(,cc)
             return Regex.Replace(FixedText, "\x0003[0-9]{1,2}(,[0-9]{1,2})?", "");
         }

@@ -21,12 +21,19 @@ namespace BF3Bot.Tests
     public class LineLog
     {
         private readonly List<string> Lines = new List<string>();
+        private readonly bool Raw;
         private int Mark;
+
+        public LineLog(bool Raw = false)
+        {
+            this.Raw = Raw;
+        }
 
         public void Add(string Line)
         {
-            // Without IRC colour, bold and underline codes.
-            Line = Regex.Replace(Line, "\u0003[0-9]{1,2}(,[0-9]{1,2})?|[\u0002\u000F\u001F\u0003]", "");
+            // Without IRC colour, bold and underline codes, unless kept raw.
+            if (!Raw)
+                Line = Regex.Replace(Line, "\u0003[0-9]{1,2}(,[0-9]{1,2})?|[\u0002\u000F\u001F\u0003]", "");
             lock (Lines)
                 Lines.Add(Line);
         }
@@ -94,7 +101,7 @@ namespace BF3Bot.Tests
                 }
             }) { IsBackground = true }.Start();
             Send("NICK " + Nick);
-            Send("USER " + Nick + " 0 * :" + Nick);
+            Send("USER user 0 * :" + Nick);
             Log.Seen(" 001 ");
         }
 
@@ -117,7 +124,7 @@ namespace BF3Bot.Tests
         public static readonly string Bin = AppContext.BaseDirectory;
         public readonly string Dir = Directory.CreateTempSubdirectory("bf3bot").FullName;
         public readonly int IrcPort = FreePort(), BfPort = FreePort(), HttpPort = FreePort();
-        public readonly LineLog ServerOut = new LineLog();
+        public readonly LineLog ServerOut = new LineLog(true); // The game gets no IRC codes.
         public readonly IrcTestUser User;
         private readonly List<Process> Started = new List<Process>();
         private readonly HttpListener Http = new HttpListener();
@@ -145,6 +152,9 @@ namespace BF3Bot.Tests
             Directory.CreateDirectory(Path.Combine(Dir, "Logs"));
             using (FileStream Old = File.Create(Path.Combine(Dir, "Logs", "old.html")))
                 Old.SetLength(52428801);
+            File.SetLastWriteTime(Path.Combine(Dir, "Logs", "old.html"), new DateTime(2020, 1, 1));
+            foreach (string Day in new[] { "04", "06", "10" })
+                File.WriteAllText(Path.Combine(Dir, "Logs", Day + "-12-2026 00;00;00.html"), "newer");
 
             User = new IrcTestUser(IrcPort, "tester");
             User.Send("JOIN " + Admin + "," + Pub);
@@ -188,6 +198,19 @@ namespace BF3Bot.Tests
                     ServerOut.Add(Line);
             }) { IsBackground = true }.Start();
             ServerOut.Seen("listening on 127.0.0.1:" + BfPort);
+        }
+
+        // A second bot of the built program in channels of its own.
+        public Process StartChild(string Chan, Dictionary<string, string> Values)
+        {
+            User.Send("JOIN " + Chan + "admin," + Chan);
+            User.Log.Seen(" 366 ", Chan + " :");
+            string ChildDir = Directory.CreateTempSubdirectory("bf3child").FullName;
+            Values["AdminChan"] = Chan + "admin";
+            Values["PubChan"] = Chan;
+            WriteConfig(ChildDir, Values);
+            User.Log.MarkNow();
+            return Start("dotnet", Path.Combine(Bin, "BF3Bot.dll"), ChildDir);
         }
 
         public void KillServer()

@@ -1,4 +1,6 @@
 // IRC commands said in the channels, and the rules they share (jobs 6-25 and 27 of shared/jobs.md).
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -53,6 +55,8 @@ namespace BF3Bot.Tests
         public void PlayerInfo_GuidInAdminChannelOnly()
         {
             string Name = F.AddPlayer("1");
+            F.Event("player.onAuthenticated " + Name + "2");
+            F.User.Log.Expect(Name + "2 is joining");
             Ask(Pub, "!pi " + Name, "[PlayerInfo] Team: US / Squad: 1");
             Ask(Admin, "!playerinfo " + Name, "#admin :[PlayerInfo] GUID: EA_");
             System.Threading.Thread.Sleep(300);
@@ -91,6 +95,21 @@ namespace BF3Bot.Tests
             Plain.Say(Pub, "!msg hello game");
             F.ServerOut.Expect("<- admin.say (plain@IRC): hello game all");
             Ask(Admin, "!msg from admins", "Server: (tester|Mod@IRC): from admins");
+
+            // A channel named with capitals, as the IRC server names it in each message.
+            Process Child = F.StartChild("#Case", new Dictionary<string, string> { { "Nick", "CaseBot" } });
+            F.User.Log.Expect(":CaseBot!", "JOIN :#case");
+            Plain.Send("JOIN #case");
+            Plain.Log.Seen(" 366 ", "#Case");
+            Plain.Say("#case", "!msg hello case");
+            Plain.Log.Expect("#Case :[Msg] plain, you need at least voice to use this command.");
+            F.User.Send("MODE #Case +v plain");
+            Plain.Log.Expect("MODE #Case +v plain");
+            F.ServerOut.MarkNow();
+            Plain.Say("#case", "!msg hello case");
+            F.ServerOut.Expect("<- admin.say (plain@IRC): hello case all");
+            F.User.Say("#Caseadmin", "!quitbot");
+            Child.WaitForExit(20000);
             Plain.Send("QUIT");
         }
 
@@ -119,6 +138,7 @@ namespace BF3Bot.Tests
             Ask(Admin, "!tyell ru 5 push", "[TYell] Yell with duration of 5 seconds sent to team RU.");
             F.ServerOut.Expect("<- admin.yell (tester|Mod@IRC): push 5 team 2");
             Ask(Admin, "!tmsg xx hi", "[TMsg] Error: Team was invalid, available teams are: US, RU.");
+            Ask(Admin, "!tmsg c hi", "[TMsg] Error: Team was invalid, available teams are: US, RU.");
         }
 
         [Fact]
@@ -156,6 +176,7 @@ namespace BF3Bot.Tests
             F.ServerOut.Expect("<- admin.movePlayer " + Name + " 2 0 true");
             F.ServerOut.Expect("<- admin.say " + Name, " was moved to team RU by tester@IRC. all");
             Ask(Admin, "!move " + Name + " ru", "[Move] Error: Player is already on that team.");
+            Ask(Admin, "!move " + Name + " d", "[Move] Error: Team was invalid");
         }
 
         [Fact]
@@ -169,6 +190,7 @@ namespace BF3Bot.Tests
             F.ServerOut.MarkNow();
             F.User.Say(Admin, "!endround ru");
             F.ServerOut.Expect("<- mapList.endRound 2");
+            Ask(Admin, "!endround c", "[EndRound] Error: Team was invalid");
         }
 
         [Fact]

@@ -35,6 +35,7 @@ namespace BF3Bot.Tests
         public void Logging_TrafficInLogsAndOldLogsPruned()
         {
             Assert.False(File.Exists(Path.Combine(F.Dir, "Logs", "old.html")));
+            Assert.Equal(3, Directory.GetFiles(Path.Combine(F.Dir, "Logs"), "*-12-2026 00;00;00.html").Length); // Oldest goes first
             Assert.Contains(Directory.GetFiles(Path.Combine(F.Dir, "Logs"), "*.html"),
                             Log => File.ReadAllText(Log).Contains("login.plainText"));
         }
@@ -62,23 +63,10 @@ namespace BF3Bot.Tests
                 Thread.Sleep(50);
         }
 
-        // A second bot of the built program in channels of its own.
-        private Process StartChild(string Chan, Dictionary<string, string> Values)
-        {
-            F.User.Send("JOIN " + Chan + "admin," + Chan);
-            F.User.Log.Seen(" 366 ", Chan + " :");
-            string Dir = Directory.CreateTempSubdirectory("bf3child").FullName;
-            Values["AdminChan"] = Chan + "admin";
-            Values["PubChan"] = Chan;
-            F.WriteConfig(Dir, Values);
-            F.User.Log.MarkNow();
-            return F.Start("dotnet", Path.Combine(BotFixture.Bin, "BF3Bot.dll"), Dir);
-        }
-
         [Fact]
         public void QuitBot_ExitsWith1_AfterNickInUseFloodLimitAndNoUpdates()
         {
-            Process Child = StartChild("#child", new Dictionary<string, string> {
+            Process Child = F.StartChild("#child", new Dictionary<string, string> {
                 { "Update notifications", "False" }, { "MaxMsgBurst", "1" }, { "MsgDelay", "2" } });
             F.User.Log.Expect(":C1BF3Bot!", "JOIN", "#childadmin");
             F.User.Log.Expect(":C1BF3Bot!", "#childadmin :[Notification] Update notifications are disabled, to enable them change the config.");
@@ -95,9 +83,15 @@ namespace BF3Bot.Tests
         [Fact]
         public void RestartBot_ExitsWith42_WithBotIdAndOwnServerMessages()
         {
-            Process Child = StartChild("#child2", new Dictionary<string, string> {
-                { "BotID", "7" }, { "No server messages", "True" } });
-            F.User.Log.Expect(":BF3Bot7!", "JOIN", "#child2admin");
+            Process Child = F.StartChild("#child2", new Dictionary<string, string> {
+                { "Nick", "BF3|Bot" }, { "BotID", "7" }, { "No server messages", "True" } });
+            F.User.Log.Expect(":BF3|Bot7!", "JOIN", "#child2admin");
+            IrcTestUser Other = new IrcTestUser(F.IrcPort, "BF3|Bot9");
+            Other.Send("JOIN #child2admin");
+            Other.Log.Seen(" 366 ");
+            F.User.Say("#child2admin", "!help");
+            F.User.Log.Expect(":BF3|Bot7!", "[Help] Use '@<BotID> !cmd' to issue a command to a specific bot.");
+            Other.Send("QUIT");
             F.User.Say("#child2admin", "!hostmsg plain");
             F.User.Send("PRIVMSG #child2admin :@7 !hostmsg hi");
             F.User.Log.Expect("#child2 :[All] Server: hi");

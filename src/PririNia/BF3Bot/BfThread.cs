@@ -66,7 +66,7 @@ namespace BF3Bot {
             IrcDotNet.Common.Collections.ReadOnlySet<char> Modes = null;
 
             foreach (IrcChannel Chan in new List<IrcChannel>(Bot.Irc.Channels)) {
-                if (Chan.Name == Msg.Parameters[0]) {
+                if (Chan.Name.ToLower() == Msg.Parameters[0].ToLower()) {
                     foreach (IrcUser Usr in Bot.Irc.Users.ToList()) {
                         if (Usr.NickName == Msg.Source.Name)
                             Modes = Chan.GetChannelUser(Usr).Modes;

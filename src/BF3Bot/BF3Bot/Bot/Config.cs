@@ -107,6 +107,7 @@ namespace BF3Bot
             {
                 Console.WriteLine("File '" + ConfigFile + "' is not a valid config file, press any key to exit.");
                 Console.ReadKey();
+                Environment.Exit(1);
             }
 
             String Line;
@@ -166,7 +167,7 @@ namespace BF3Bot
 
             if (keypress == "y")
             {
-                System.Diagnostics.Process.Start("ConfigEditor.exe", ConfigFile);
+                System.Diagnostics.Process.Start("ConfigEditor.exe", new[] { ConfigFile });
                 Environment.Exit(1);
             }
             else if (keypress == "n")
