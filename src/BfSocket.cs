@@ -142,7 +142,7 @@ namespace BF3Bot
             List<string> WordList = new List<string>(Words);
             WordList.RemoveAll(Word => Word == "");
             Words = WordList.ToArray();
-            BfMsg Msg = new BfMsg(BfMsg.O.Client, BfMsg.T.Request, Seq, Words);
+            BfMsg Msg = new BfMsg(BfMsg.EOrigin.Client, BfMsg.EType.Request, Seq, Words);
 
             SendMsg(Msg);
 

@@ -5,11 +5,11 @@ using System.Collections.Generic;
 
 namespace BF3Bot {
     class BfMsg {
-        public enum O  { Server, Client }
-        public enum T  { Request, Response }
+        public enum EOrigin { Server, Client }
+        public enum EType   { Request, Response }
 
-        public O Origin = O.Client;
-        public T Type   = T.Response;
+        public EOrigin Origin = EOrigin.Client;
+        public EType   Type   = EType.Response;
 
         public int SeqNum;
         public int Length;
@@ -22,7 +22,7 @@ namespace BF3Bot {
         public BfMsg() {
         }
 
-        public BfMsg(O Origin, T Type, int SeqNum, params string[] Words) {
+        public BfMsg(EOrigin Origin, EType Type, int SeqNum, params string[] Words) {
             this.Origin = Origin;
             this.Type = Type;
             this.SeqNum = SeqNum;
@@ -37,7 +37,7 @@ namespace BF3Bot {
         public void Encode() {
             byte[] Body = new byte[0];
 
-            byte[] Server  = BitConverter.GetBytes(((uint)SeqNum | 0x80000000 * (uint)Origin | 0x40000000 * (uint)Type));
+            byte[] Header  = BitConverter.GetBytes(((uint)SeqNum | 0x80000000 * (uint)Origin | 0x40000000 * (uint)Type));
             byte[] NumWords  = BitConverter.GetBytes(Words.Count); 
 
             byte[] Word, WordSize;
@@ -51,7 +51,7 @@ namespace BF3Bot {
             Length = 12 + Body.Length;
             byte[] Size  = BitConverter.GetBytes(Length);
 
-            this.RawData = AppB(AppB(AppB(Server, Size), NumWords), Body);
+            this.RawData = AppB(AppB(AppB(Header, Size), NumWords), Body);
         }
 
         public void Decode() {
@@ -59,8 +59,8 @@ namespace BF3Bot {
 
             uint hdr = (uint)BitConverter.ToInt32(RawData, 0);
             
-            Origin   = ((hdr & 0x80000000) / 0x80000000) == 0 ? O.Server   : O.Client;
-            Type     = ((hdr & 0x40000000) / 0x40000000) == 0 ? T.Request  : T.Response;
+            Origin   = ((hdr & 0x80000000) / 0x80000000) == 0 ? EOrigin.Server : EOrigin.Client;
+            Type     = ((hdr & 0x40000000) / 0x40000000) == 0 ? EType.Request  : EType.Response;
 
             SeqNum   =  (int)(hdr - 0x80000000 * (uint)Origin - 0x40000000 * (uint)Type);
 

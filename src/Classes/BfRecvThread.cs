@@ -85,7 +85,7 @@ namespace BF3Bot
             Bot.Logger.Log("From BF3 server:\n" + Msg.ToString());
 
             //Handle responses in special way
-            if (Msg.Type == BfMsg.T.Response)
+            if (Msg.Type == BfMsg.EType.Response)
             {
                 Sock.Responses.TryAdd(Msg.SeqNum, Msg);
                 lock (Sock.Responses)
