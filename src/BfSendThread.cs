@@ -389,11 +389,11 @@ internal class BfSendThread : BfThread {
 
 		string MsgStr = Msg.Parameters[1];
 
-		bool C = !(Msg.Parameters[1].IndexOf('!') == 0);
+		bool BotSpecific = !(Msg.Parameters[1].IndexOf('!') == 0);
 
 		List<string> Args = MsgStr.Split(' ').ToList();
 
-		if(C)
+		if(BotSpecific)
 			Args.RemoveAt(0);
 
 		string WholeCmd = Args.First().ToLower();
@@ -418,7 +418,7 @@ internal class BfSendThread : BfThread {
 
 		Args.RemoveAt(0);
 
-		ThreadPoolParams TPP = new ThreadPoolParams(Args.ToArray(), FuncData, Msg, C,
+		ThreadPoolParams TPP = new ThreadPoolParams(Args.ToArray(), FuncData, Msg, BotSpecific,
 		                                            BfSendThreadId++);
 
 		ThreadPool.QueueUserWorkItem(ThreadPoolCallback, TPP);
@@ -603,7 +603,7 @@ internal class BfSendThread : BfThread {
 		int TeamCountRel = ServerInfo.Words[8] == "" ?
 		                   0 : Convert.ToInt32(ServerInfo.Words[8]);
 
-		string Mapname = ServerInfo.Words[8 + TeamCountRel + 1];
+		string Winscore = ServerInfo.Words[8 + TeamCountRel + 1];
 
 		string Scores = Game.GetTeamScores(ServerInfo, 8);
 
@@ -940,18 +940,18 @@ internal class BfSendThread : BfThread {
 	                     CmdFuncData FuncData) {
 		string Chan = Msg.Parameters[0].ToLower();
 
-		string msg = "";
+		string Reply = "";
 		string Info = "";
 
 		if(Arguments.Count() == 1) {
-			string prefix = '!' + Arguments[0];
-			if(CmdFuncs.ContainsKey(prefix)) {
-				if(CmdFuncs[prefix].Disabled)
-					throw new BotException("Command '" + prefix +
+			string Cmd = '!' + Arguments[0];
+			if(CmdFuncs.ContainsKey(Cmd)) {
+				if(CmdFuncs[Cmd].Disabled)
+					throw new BotException("Command '" + Cmd +
 						                   "' has been disabled.");
-				msg = CmdFuncs[prefix].Usage;
+				Reply = CmdFuncs[Cmd].Usage;
 			} else {
-				throw new BotException("Command '" + prefix +
+				throw new BotException("Command '" + Cmd +
 					                   "' does not exist.");
 			}
 		} else if(Arguments.Count() == 0) {
@@ -959,25 +959,25 @@ internal class BfSendThread : BfThread {
 
 			if(Bot.Cfg.BotID != "" && Bots.Count() > 0 &&
 			   Convert.ToInt32(Bot.Cfg.BotID) < Bots[0] && !BotSpecific)
-				msg = "Use '@<BotID> !cmd' to issue a command to a specific " +
+				Reply = "Use '@<BotID> !cmd' to issue a command to a specific " +
 					  "bot. For example '@" + Bot.Cfg.BotID + " !help' to get " +
 					  "my commands.";
 			else if(Bots.Count() == 0 || (BotSpecific && Bots.Count() > 0)) {
-				msg = "Available commands: ";
+				Reply = "Available commands: ";
 				Info = "To get help for a specific command type '!help " +
 					   "<command>', for example '!help msg'.";
 
 				if(Chan != Bot.Cfg.AdminChan) {
 					foreach(KeyValuePair<string, CmdFuncData> E in CmdFuncs)
 					if(!E.Value.Disabled && !E.Value.AdminOnly)
-					msg += E.Key + ", ";
+					Reply += E.Key + ", ";
 				} else {
 					foreach(KeyValuePair<string, CmdFuncData> E in CmdFuncs)
 					if(!E.Value.Disabled)
-					msg += E.Key + ", ";
+					Reply += E.Key + ", ";
 				}
 
-				msg = msg.TrimEnd(',', ' ') + ".";
+				Reply = Reply.TrimEnd(',', ' ') + ".";
 			}
 		}
 
@@ -985,7 +985,7 @@ internal class BfSendThread : BfThread {
 		          Msg,
 		          FuncData.Tag,
 		          IrcOutMsg.ETagType.Response,
-		          new [] {msg, Info});
+		          new [] {Reply, Info});
 	}
 	
 	private void MoveCmd(IrcMessage Msg, string[] Arguments, bool BotSpecific,
@@ -1355,9 +1355,9 @@ internal class BfSendThread : BfThread {
 
 		char SourceMode = GetUserMode(Msg);
 		string DestChan = Msg.Parameters[0].ToLower();
-		string SourceChan = GetModeStr(GetUserMode(Msg));
+		string SourceModeStr = GetModeStr(GetUserMode(Msg));
 
-		string SourceUser = Msg.Source + SourceChan + "@IRC";
+		string SourceUser = Msg.Source + SourceModeStr + "@IRC";
 
 		string Msgt = "(" + SourceUser + "): " + string.Join(" ", Arguments,
 		                                                      FirstText,
@@ -1402,8 +1402,8 @@ internal class BfSendThread : BfThread {
 		PlayerInfo PlayerIn = Game.FindPlayer(Arguments[0]);
 		int FirstText = Yell ? 2 : 1;
 
-		string SourceChan = GetModeStr(GetUserMode(Msg));
-		string SourceUser = Msg.Source + SourceChan + "@IRC";
+		string SourceModeStr = GetModeStr(GetUserMode(Msg));
+		string SourceUser = Msg.Source + SourceModeStr + "@IRC";
 
 		string Msgt = "[PM] (" + SourceUser + "): " + string.Join(" ",
 		                                                          Arguments,
@@ -1448,8 +1448,8 @@ internal class BfSendThread : BfThread {
 		TeamInfo DestTeam = Game.GetTeam(DestTeamId);
 		int FirstText = Yell ? 2 : 1;
 
-		string SourceChan = GetModeStr(GetUserMode(Msg));
-		string SourceUser = Msg.Source + SourceChan + "@IRC";
+		string SourceModeStr = GetModeStr(GetUserMode(Msg));
+		string SourceUser = Msg.Source + SourceModeStr + "@IRC";
 
 		string Msgt = "(" + SourceUser + "): " + string.Join(" ",
 		                                                      Arguments,
@@ -1484,25 +1484,25 @@ internal class BfSendThread : BfThread {
 		if (!Bot.Cfg.NoServMsgs)
 			return;
 
-		string Upper = Dest[0];
-		string CamelCase = char.ToUpper(Upper[0]) + Upper.Substring(1);
+		string ScopeStr = Dest[0];
+		string ScopeFormatted = char.ToUpper(ScopeStr[0]) + ScopeStr.Substring(1);
 
 		IrcOutMsg.ETagType TagType = (IrcOutMsg.ETagType)
 		                             Enum.Parse(typeof(IrcOutMsg.ETagType),
-		                                        Upper, true);
-		string EventStr = Bot.Cfg.Events["player.onChat" + CamelCase];
+		                                        ScopeStr, true);
+		string EventStr = Bot.Cfg.Events["player.onChat" + ScopeFormatted];
 		IrcOutMsg.EDestType DestType = (IrcOutMsg.EDestType)
 		                               Enum.Parse(typeof(IrcOutMsg.EDestType), EventStr);
 
-		if(Upper == "player")
-			CamelCase = "PM to " + Dest[1];
-		else if (Upper == "team")
-			CamelCase += " " + Game.GetTeam(Dest[1]).Name;
-		else if (Upper == "squad")
-			CamelCase = "Team " + Game.GetTeam(Dest[1]).Name + " Sq " + Dest[2];
+		if(ScopeStr == "player")
+			ScopeFormatted = "PM to " + Dest[1];
+		else if (ScopeStr == "team")
+			ScopeFormatted += " " + Game.GetTeam(Dest[1]).Name;
+		else if (ScopeStr == "squad")
+			ScopeFormatted = "Team " + Game.GetTeam(Dest[1]).Name + " Sq " + Dest[2];
 
 		SendToIrc(DestType,
-		          CamelCase,
+		          ScopeFormatted,
 		          TagType,
 		          new [] { "Server: " + Msg });
 	}

@@ -172,7 +172,7 @@ namespace BF3Bot
                 if (Player.Team.IndexInt == 0)
                     Assignment = true;
 
-            string Nick2 = Player.ToString();
+            string OldNick = Player.ToString();
 
             SquadChangeEvent(Msg, FuncData);
 
@@ -181,7 +181,7 @@ namespace BF3Bot
                 if (!Player.Transitioned)
                 {
                     SendToIrc(FuncData.Dest, FuncData.Tag, FuncData.TagType,
-                        Nick2 + (Assignment ? " joined" : " changed to") + " team " + Player.Team + ".");
+                        OldNick + (Assignment ? " joined" : " changed to") + " team " + Player.Team + ".");
 
                     if (FuncData.Dest == IrcOutMsg.EDestType.Both ||
                         FuncData.Dest == IrcOutMsg.EDestType.Admin)

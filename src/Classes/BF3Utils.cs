@@ -247,13 +247,13 @@ namespace BF3Bot
                 if (!InGame)
                     return IrcOutMsg.Bold(Name);
 
-                string SquadedTname = Team.IndexInt == 0 ? "" : " (" + Team.Name + ")";
-                string ClanTagFixed = ClanTag == "" ? Name : "(" + ClanTag + ")" + Name;
-                string TaggedCname = IrcOutMsg.Bold(ClanTagFixed + SquadedTname);
+                string TeamSuffix = Team.IndexInt == 0 ? "" : " (" + Team.Name + ")";
+                string TaggedName = ClanTag == "" ? Name : "(" + ClanTag + ")" + Name;
+                string BoldName = IrcOutMsg.Bold(TaggedName + TeamSuffix);
 
                 if (Bot.Cfg.ColorPlayerNames)
-                    return IrcOutMsg.ColorText(TaggedCname, Team.Color);
-                return TaggedCname;
+                    return IrcOutMsg.ColorText(BoldName, Team.Color);
+                return BoldName;
             }
         }
     }
