@@ -345,7 +345,7 @@ internal class BfSendThread : BfThread {
 			           string.Join(" ", P.Arguments) + "'.");
 
 		try {
-			P.FuncData.Handler(P.Msg, P.Arguments.ToArray(),
+			P.FuncData.Handler(P.Msg, P.Arguments,
 			                   P.BotSpecific, P.FuncData);
 		}
 		catch(BotException E) {
@@ -1355,7 +1355,7 @@ internal class BfSendThread : BfThread {
 
 		char SourceMode = GetUserMode(Msg);
 		string DestChan = Msg.Parameters[0].ToLower();
-		string SourceModeStr = GetModeStr(GetUserMode(Msg));
+		string SourceModeStr = GetModeStr(SourceMode);
 
 		string SourceUser = Msg.Source + SourceModeStr + "@IRC";
 

@@ -170,7 +170,7 @@ namespace BF3Bot
         {
             Msg.Encode();
             Bot.Logger.Log("To BF3 server:\n" + Msg.ToString());
-            Send(Msg.GetRawData(), 0, (int)Msg.Length);
+            Send(Msg.GetRawData(), 0, Msg.Length);
         }
     }
 }

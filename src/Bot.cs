@@ -133,7 +133,7 @@ namespace BF3Bot {
 
             Irc.Quit("Uncaught exception");
 
-            Logger.Log("Exception:\n" + Ex.ToString() + "\n" + Ex.StackTrace.ToString());
+            Logger.Log("Exception:\n" + Ex.ToString() + "\n" + Ex.StackTrace);
 
             Environment.Exit(42);
         }

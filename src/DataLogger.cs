@@ -44,7 +44,7 @@ namespace BF3Bot
             {
                 Directory.CreateDirectory(FilePath);
             }
-            List<string> OldLogFiles = new List<string>(Directory.GetFiles(Path.Combine(Directory.GetCurrentDirectory(), "Logs")));
+            List<string> OldLogFiles = new List<string>(Directory.GetFiles(FilePath));
             OldLogFiles.Sort((A, B) => File.GetLastWriteTime(A).CompareTo(File.GetLastWriteTime(B))); //Oldest first
             Dictionary<String, Int64> LogFileSizeMappings = new Dictionary<String, Int64>();
             //Restart the timer

@@ -49,7 +49,7 @@ namespace BF3Bot
 
             System.Threading.Thread.CurrentThread.Name = "EWT " + Parameters.ThreadId;
             Bot.Logger.Log(System.Threading.Thread.CurrentThread.Name + " accepted '" +
-                string.Join(" ", Parameters.Msg.Words.ToArray()) + "'.");
+                string.Join(" ", Parameters.Msg.Words) + "'.");
 
             string Event = Parameters.Msg.Words[0];
             EventFuncData FuncData = EventFuncs[Event];

@@ -253,7 +253,7 @@ namespace BF3Bot {
 
                 PlayerInfo Player;
 
-                if (!GetPlayer(PlayerName, out Player, false) && GameTransition == true) {
+                if (!GetPlayer(PlayerName, out Player, false) && GameTransition) {
                     Player = AddPlayer(PlayerName, Msg.Words[i + 1], Msg.Words[i + 2], Msg.Words[i + 3], Msg.Words[i + 4], Msg.Words[i + 5], Msg.Words[i + 6]);
                 } else {
                     Player.Update(
@@ -275,7 +275,7 @@ namespace BF3Bot {
         public void UpdatePlayerList(params string[] PlayerSubset) {
             BfMsg Rsp;
 
-            bool Transition = PlayerSubset.First() == "all" ? true : false;
+            bool Transition = PlayerSubset.First() == "all";
 
             List<string> Words = new List<string>(PlayerSubset);
             Words.Insert(0, "admin.listPlayers");

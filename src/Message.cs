@@ -17,7 +17,7 @@ namespace BF3Bot {
         public List<string> Words = new List<string>();
 
         byte[] RawData;
-        byte[] Terminator = new byte[] { Convert.ToByte(0) };
+        byte[] Terminator = new byte[] { 0 };
 
         public BfMsg() {
         }
@@ -94,8 +94,8 @@ namespace BF3Bot {
         }
 
         public override string ToString() {
-            string S = "Origin:   " + ((int)Origin == 0 ? "Server" : "Client") +
-               "\nType:     " + ((int)Type == 0 ? "Request" : "Response") +
+            string S = "Origin:   " + Origin +
+               "\nType:     " + Type +
                "\nSeqNum:   " + SeqNum +
                "\nLength:   " + Length + 
                "\nNumWords: " + Words.Count +

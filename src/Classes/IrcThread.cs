@@ -48,7 +48,7 @@ namespace BF3Bot
             Bot.Irc.Disconnected += Reconnect;
             Bot.Irc.RawMessageReceived += RecvIrcMsg;
             Bot.Irc.NetworkInformationReceived += SignalConnect;
-            Bot.Irc.Connect(Bot.Cfg.IrcServer, Convert.ToInt32(Bot.Cfg.IrcPort), RegInfo);
+            Bot.Irc.Connect(Bot.Cfg.IrcServer, Bot.Cfg.IrcPort, RegInfo);
         }
 
         #endregion
