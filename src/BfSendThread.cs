@@ -847,8 +847,9 @@ internal class BfSendThread : BfThread {
 
 		List<string> WordTable = new List<string>();
 
+		// Each page has its own header, keep the first one only
 		foreach(BfMsg BanListMsg in BanListMsgs)
-			WordTable.AddRange(FormatBanList(BanListMsg, Idtype, Id));
+			WordTable.AddRange(FormatBanList(BanListMsg, Idtype, Id).Skip(WordTable.Count > 0 ? 1 : 0));
 
 		string IntroMsg;
 		int BanCount = WordTable.Count() - 1;

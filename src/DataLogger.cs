@@ -50,6 +50,10 @@ namespace BF3Bot
             //Restart the timer
             Timer = new Stopwatch();
             Timer.Start();
+            //Pick the name of our new log file
+            DateTime now = DateTime.Now;
+            string FileName = String.Format("{0:D2}-{1:D2}-{2:D4} {3:D2};{4:D2};{5:D2}", now.Day, now.Month, now.Year, now.Hour, now.Minute, now.Second);
+            LogFileName = Path.Combine("Logs", FileName + ".html");
             //Check how much space all of the files are taking up, and remove old ones as needed.
             try
             {
@@ -70,10 +74,6 @@ namespace BF3Bot
             {
                 Log("Error while trying to delete excess log files: " + ex);
             }
-            //Pick the name of our new log file
-            DateTime now = DateTime.Now;
-            string FileName = String.Format("{0:D2}-{1:D2}-{2:D4} {3:D2};{4:D2};{5:D2}", now.Day, now.Month, now.Year, now.Hour, now.Minute, now.Second);
-            LogFileName = Path.Combine("Logs", FileName + ".html");
         }
 
         /// <summary>

@@ -16,6 +16,7 @@ namespace BF3Bot
         IrcUserRegistrationInfo RegInfo;
 
         public bool Active;
+        bool Connected;
         int CloneCounter;
 
         #endregion
@@ -60,7 +61,8 @@ namespace BF3Bot
         {
             lock (this)
                 //Block until we connect
-                Monitor.Wait(this);
+                while (Active && !Connected)
+                    Monitor.Wait(this);
 
             if (Active)
                 PerformAndJoinChans();
@@ -164,7 +166,7 @@ namespace BF3Bot
                 }
                 else if (NextLineWords[0].ToLower() == "/quote")
                 {
-                    NextLineWords[0] = "/";
+                    NextLineWords.RemoveAt(0);
                     fixedNextLine = string.Join(" ", NextLineWords);
                 }
                 //Trim off the /'s on all messages to be safe
@@ -181,6 +183,7 @@ namespace BF3Bot
         //Allow waiting for connection to be established
         public void SignalConnect(object Sender, EventArgs E)
         {
+            Connected = true;
             lock (this)
                 Monitor.Pulse(this);
         }

@@ -209,6 +209,15 @@ namespace BF3Bot.Tests
             F.User.Say(Admin, "!banplayer " + Name + " guid perm");
             F.ServerOut.Expect("<- admin.say " + Name + " (US) was banned by tester@IRC. all");
             F.ServerOut.Expect("<- banList.add guid EA_", " perm");
+
+            // One header and the right count when the entries span two pages of 100
+            Bot.Sock.SendRequest("banList.add", "name", "PageA", "perm");
+            for (int i = 0; i < 99; i++)
+                Bot.Sock.SendRequest("banList.add", "ip", "10.0.0." + i, "perm");
+            Bot.Sock.SendRequest("banList.add", "name", "PageB", "perm");
+            Ask(Admin, "!banlist name page", "[BanList] Banlist name entries containing 'page' (2):");
+            F.User.Log.Expect("[BanList] name   PageB perm");
+            Assert.Single(F.User.Log.Since("[BanList] IdType"));
         }
 
         [Fact]
